@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CALDAFEN.MouseEffects
+{
+	public partial class App : Application
+	{
+	}
+}
