@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using CALDAFEN.MouseEffects.Core.Effects.Settings;
-using CALDAFEN.MouseEffects.Core.Interfaces;
 using SharpDX.Direct2D1;
 using SharpDX.Mathematics.Interop;
 

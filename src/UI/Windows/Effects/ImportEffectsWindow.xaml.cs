@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using CALDAFEN.MouseEffects.Core;
-using CALDAFEN.MouseEffects.Core.Effects.Lists;
 
 namespace CALDAFEN.MouseEffects.UI.Windows.Effects;
 
