@@ -83,9 +83,9 @@ namespace CALDAFEN.MouseEffects.Core.Effects
 
         private readonly List<RippleImpulse> _impulses = new();
 
-        private readonly float _damping = DefaultDamping;
-        private readonly int _downscale = DefaultDownscale;
-        private readonly float _refractionScale = DefaultRefractionScale;
+        private readonly float _damping = MirageSettings.Damping;
+        private readonly int _downscale = MirageSettings.Downscale;
+        private readonly float _refractionScale = MirageSettings.RefractionScale;
 
         private RawVector2 _lastPos;
         private bool _hasLast;
