@@ -121,12 +121,12 @@ public class UserEffectTests
     [Fact]
     public void Update_RemovesParticlesPastTheirLifetime()
     {
-        var effect = new FormulaBasedEffect(new EffectDefinition { Particle = new ParticleDefinition { Lifetime = "0.05" } });
+        var effect = new FormulaBasedEffect(new EffectDefinition { Particle = new ParticleDefinition { Lifetime = "0.3" } });
         effect.AddPoint(Center);
         effect.Update();
         Assert.False(effect.IsDead);
 
-        Thread.Sleep(120);
+        Thread.Sleep(600);
         effect.Update();
         Assert.True(effect.IsDead);
     }
