@@ -83,10 +83,6 @@ namespace CALDAFEN.MouseEffects.Core
             _context?.Dispose();
             _target?.Dispose();
             D2DFactory?.Dispose();
-            _brush = null;
-            _context = null;
-            _target = null;
-            D2DFactory = null;
         }
     }
 }

@@ -35,7 +35,6 @@ namespace CALDAFEN.MouseEffects.Core
         public void Dispose()
         {
             _timer.Stop();
-            _timer.Tick -= OnTick;
             _timer.Dispose();
         }
     }

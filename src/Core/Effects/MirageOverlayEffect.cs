@@ -58,9 +58,6 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         public float ScreenScale { get; set; } = 1f;
         public SharpDX.Mathematics.Interop.RawColor4 CurrentColor { get; private set; } = Settings.TrailSettings.LineColor;
 
-        private const float DefaultDamping = 0.985f;
-        private const int DefaultDownscale = 4;
-        private const float DefaultRefractionScale = 45f;
         private const int MinInitialGridWidth = 320;
         private const int MinInitialGridHeight = 180;
         private const int MinRescaledGridSize = 64;
