@@ -75,6 +75,13 @@ namespace CALDAFEN.MouseEffects
 				var overlay = new OverlayWindow();
 				lock (_sync)
 				{
+					// A Stop that came while the form was being built found no form to close, so
+					// the form is dropped here instead of shown.
+					if (_uiThread != Thread.CurrentThread)
+					{
+						overlay.Dispose();
+						return;
+					}
 					_overlay = overlay;
 				}
 				// Blocks until the form closes, and the finally then drops the reference.
