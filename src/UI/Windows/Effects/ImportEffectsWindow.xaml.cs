@@ -14,7 +14,7 @@ namespace CALDAFEN.MouseEffects.UI.Windows.Effects;
 public partial class ImportEffectsWindow : Window
 {
     // Where we fetch the list and files from
-    private const string BaseUrl = "http://share.effects-host.example/CALDAFEN.MouseEffects/UserEffects/";
+    private const string BaseUrl = "https://share.effects-host.example/CALDAFEN.MouseEffects/UserEffects/";
 
     private readonly string _userDir;
     public string? DownloadedFileName { get; private set; }

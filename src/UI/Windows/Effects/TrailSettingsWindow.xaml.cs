@@ -23,6 +23,11 @@ public partial class TrailSettingsWindow
         (int)(TrailSettings.LineColor.G * 255),
         (int)(TrailSettings.LineColor.B * 255));
 
+    /// <summary>
+    /// The line colour when the window opened; Cancel and the close button put it back.
+    /// </summary>
+    private readonly SharpDX.Mathematics.Interop.RawColor4 _openedLineColor = TrailSettings.LineColor;
+
     public TrailSettingsWindow()
     {
         InitializeComponent();
@@ -119,8 +124,9 @@ public partial class TrailSettingsWindow
 
     private void Cancel_OnClick(object sender, RoutedEventArgs e)
     {
-        // Only the chosen colour has already been applied at this point. None of the text fields
-        // are written.
+        // Only the chosen colour has already been applied at this point, and it is put back. None
+        // of the text fields are written.
+        TrailSettings.LineColor = _openedLineColor;
         DialogResult = false;
         Close();
     }
@@ -137,8 +143,9 @@ public partial class TrailSettingsWindow
         if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
             _baseColor = dlg.Color;
-            // The picked colour is written to TrailSettings right away, not on OK. Alpha is always
-            // forced to 1 here, whatever the previous LineColor alpha was.
+            // The picked colour is written to TrailSettings right away, not on OK; Cancel restores
+            // the old one. Alpha is always forced to 1 here, whatever the previous LineColor alpha
+            // was.
             TrailSettings.LineColor = new SharpDX.Mathematics.Interop.RawColor4(
                 _baseColor.R / 255f,
                 _baseColor.G / 255f,
@@ -166,6 +173,7 @@ public partial class TrailSettingsWindow
 
     private void CloseButton_OnClick(object sender, RoutedEventArgs e)
     {
+        TrailSettings.LineColor = _openedLineColor;
         DialogResult = false;
         Close();
     }
