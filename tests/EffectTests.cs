@@ -64,6 +64,23 @@ public class EffectTests
         Assert.True(trail.IsDead);
     }
 
+    /// <summary>
+    /// Quick Update calls age the particles only by the real time between them, so they outlive
+    /// forty calls and die once about the lifetime of 0.5 s has passed.
+    /// </summary>
+    private static void AssertDiesAfterItsLifetimeInRealTime(IMouseOverlayEffect effect)
+    {
+        for (int i = 0; i < 40; i++) effect.Update();
+        Assert.False(effect.IsDead);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!effect.IsDead && clock.Elapsed.TotalSeconds < 3)
+        {
+            Thread.Sleep(10);
+            effect.Update();
+        }
+        Assert.True(effect.IsDead);
+    }
+
     [Fact]
     public void Sand_EmitsAndDiesAfterItsLifetime()
     {
@@ -71,10 +88,21 @@ public class EffectTests
         var sand = new SandOverlayEffect();
         Assert.True(sand.IsDead);
         sand.AddPoint(new RawVector2(100, 100));
-        for (int i = 0; i < 25; i++) sand.Update();
-        Assert.False(sand.IsDead);
-        for (int i = 0; i < 15; i++) sand.Update();
-        Assert.True(sand.IsDead);
+        AssertDiesAfterItsLifetimeInRealTime(sand);
+    }
+
+    [Fact]
+    public void Snow_MeasuresPointerSpeedAndAgesByRealTime()
+    {
+        SnowSettings.ParticleLifetime = 0.5f;
+        using var snow = new SnowOverlayEffect();
+        snow.AddPoint(new RawVector2(100, 100));
+        snow.Update();
+        Thread.Sleep(50);
+        snow.AddPoint(new RawVector2(200, 100));
+        // 100 px in about 50 ms.
+        Assert.InRange(snow.CurrentSpeed, 300f, 2100f);
+        AssertDiesAfterItsLifetimeInRealTime(snow);
     }
 
     [Fact]
@@ -83,9 +111,14 @@ public class EffectTests
         var idle = new SmokeOverlayEffect();
         var emitting = new SmokeOverlayEffect();
         emitting.AddPoint(new RawVector2(960, 540));
+        var atEdge = new SmokeOverlayEffect();
+        atEdge.AddPoint(new RawVector2(0, 540));
         Thread.Sleep(6200);
         Assert.True(idle.IsDead);
         Assert.False(emitting.IsDead);
+        // Smoke left by the pointer at the screen edge fades like any other.
+        for (int i = 0; i < 200 && !atEdge.IsDead; i++) atEdge.Update();
+        Assert.True(atEdge.IsDead);
 
         var shade = new FocusShadeOverlayEffect();
         shade.AddPoint(new RawVector2(10, 10));

@@ -182,11 +182,13 @@ namespace CALDAFEN.MouseEffects.Core
         {
             try
             {
-                if (!File.Exists(GeneralSettingsPath)) return;
-                // The shared Options are used for reading as well, so property-name matching on
-                // load follows the same settings as on save.
-                var dto = JsonSerializer.Deserialize<GeneralSettingsDto>(File.ReadAllText(GeneralSettingsPath), Options);
-                if (dto is not null) ApplyGeneral(dto);
+                if (File.Exists(GeneralSettingsPath))
+                {
+                    // The shared Options are used for reading as well, so property-name matching on
+                    // load follows the same settings as on save.
+                    var dto = JsonSerializer.Deserialize<GeneralSettingsDto>(File.ReadAllText(GeneralSettingsPath), Options);
+                    if (dto is not null) ApplyGeneral(dto);
+                }
             }
             catch { }
 

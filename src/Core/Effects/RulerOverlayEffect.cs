@@ -13,12 +13,12 @@ namespace CALDAFEN.MouseEffects.Core.Effects;
 /// Crosshair ruler that follows the pointer. It never dies on its own, and all drawing state is
 /// rebuilt each frame from RulerSettings, so settings changes show up on the next Render.
 /// </summary>
-internal sealed class RulerOverlayEffect : IMouseOverlayEffect
+internal sealed class RulerOverlayEffect : IMouseOverlayEffect, IDisposable
 {
     public bool IsDead => false;
     public float CurrentSpeed => 0f;
     public float ScreenScale { get; set; } = 1f;
-    public RawColor4 CurrentColor => TrailSettings.LineColor;
+    public RawColor4 CurrentColor => RulerSettings.LineColor;
 
     // Shared static DirectWrite factory used for all text formats and layouts.
     private static readonly SharpDX.DirectWrite.Factory _dwFactory = new SharpDX.DirectWrite.Factory(SharpDX.DirectWrite.FactoryType.Shared);
@@ -297,4 +297,17 @@ internal sealed class RulerOverlayEffect : IMouseOverlayEffect
         }
     }
 
+    /// <summary>
+    /// Releases the native text format and the cached text layouts.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (var kv in _layoutCache)
+        {
+            kv.Value.Dispose();
+        }
+        _layoutCache.Clear();
+        _textFormat?.Dispose();
+        _textFormat = null;
+    }
 }

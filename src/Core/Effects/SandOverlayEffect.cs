@@ -19,6 +19,7 @@ internal sealed class SandOverlayEffect : IMouseOverlayEffect
     private RawVector2 _lastPos;
     private bool _hasLast;
     private double _lastAddTime;
+    private double _lastUpdateTime;
     private int _overlayW;
     private int _overlayH;
 
@@ -107,7 +108,8 @@ internal sealed class SandOverlayEffect : IMouseOverlayEffect
     public void Update()
     {
         double now = System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency;
-        float dt = _globalTime > 0 ? (float)(now - _globalTime) : 0.016f;
+        float dt = _lastUpdateTime > 0 ? (float)(now - _lastUpdateTime) : 0.016f;
+        _lastUpdateTime = now;
         // Long stalls or clock oddities are replaced by one nominal frame, so grains do not jump
         // through walls after a pause.
         if (dt <= 0 || dt > 0.1f) dt = 0.016f;

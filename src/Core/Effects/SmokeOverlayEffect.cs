@@ -164,10 +164,12 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 direction.Y /= dirMag;
             }
 
-            for (int dy = Math.Max(0, gy - rad); dy <= Math.Min(_gridH - 1, gy + rad); dy++)
+            // Only inner cells receive smoke: the simulation never steps the border, so density
+            // left there would never fade.
+            for (int dy = Math.Max(1, gy - rad); dy <= Math.Min(_gridH - 2, gy + rad); dy++)
             {
                 int offY = dy - gy;
-                for (int dx = Math.Max(0, gx - rad); dx <= Math.Min(_gridW - 1, gx + rad); dx++)
+                for (int dx = Math.Max(1, gx - rad); dx <= Math.Min(_gridW - 2, gx + rad); dx++)
                 {
                     float distSq = (dx - gx) * (dx - gx) + offY * offY;
 
@@ -262,9 +264,9 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 {
                     var (vx, vy) = _velocity[x, y];
 
-                    // Backtrace position
-                    float srcX = x - (vx * dt * AdvectionSpeed);
-                    float srcY = y - (vy * dt * AdvectionSpeed);
+                    // Backtrace position, kept on the grid so the interpolation weights stay in 0..1
+                    float srcX = Math.Clamp(x - (vx * dt * AdvectionSpeed), 0, W - 1);
+                    float srcY = Math.Clamp(y - (vy * dt * AdvectionSpeed), 0, H - 1);
 
                     // Get surrounding cells
                     int x0 = Math.Clamp((int)srcX, 0, W - 1);

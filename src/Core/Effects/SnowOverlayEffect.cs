@@ -33,6 +33,8 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         private double _globalTime = 0; // 用於算粒子年齡
         private RawVector2 _lastPos;
         private bool _hasLast = false;
+        private double _lastAddTime;
+        private double _lastUpdateTime;
         public float CurrentSpeed { get; private set; } = 0f;
         
         // 快取覆蓋層像素大小（用於邊界檢查）
@@ -115,7 +117,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
             // 取得時間幫助測量軌跡點之間的時間
             double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
             // On the first call this falls back to one 60 fps frame.
-            float dt = _globalTime > 0 ? (float)(now - _globalTime) : 0.016f;
+            float dt = _lastAddTime > 0 ? (float)(now - _lastAddTime) : 0.016f;
             // 確保軌跡點在螢幕內
             if (_overlayW > 0 && _overlayH > 0)
             {
@@ -137,6 +139,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
             else CurrentSpeed = 0;
             _lastPos = position;
             _hasLast = true;
+            _lastAddTime = now;
             // 更快的移動生成更多粒子（以保證覆蓋緊密）
             int emit = (int)Math.Max(1, Math.Round(Settings.SnowSettings.EmitBase)) + (int)(CurrentSpeed * 0.02f);
             emit = Math.Clamp(emit, 1, 60);
@@ -164,7 +167,8 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         {
             // 驅動粒子物理
             double tnow = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
-            float dt = _globalTime > 0 ? (float)(tnow - _globalTime) : 0.016f;
+            float dt = _lastUpdateTime > 0 ? (float)(tnow - _lastUpdateTime) : 0.016f;
+            _lastUpdateTime = tnow;
             // A stall or timer jump would produce a huge step, so any dt that is not positive or
             // is above 0.1 s is replaced by one 60 fps frame.
             if (dt <= 0 || dt > 0.1f) dt = 0.016f;
@@ -285,7 +289,8 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                                                     stuck[rowIdx + 2] = rC;
                                                     stuck[rowIdx + 1] = gC;
                                                     stuck[rowIdx + 0] = bC;
-                                                    _activePixelIndices.Add(rowIdx);
+                                                    // A pixel that still has alpha is already listed.
+                                                    if (curA == 0) _activePixelIndices.Add(rowIdx);
                                                 }
                                             }
                                         }

@@ -42,8 +42,7 @@ internal sealed class TrailOverlayEffect : IMouseOverlayEffect
 
     public void Render(DeviceContext context, SolidColorBrush brush)
     {
-        // ScreenScale is passed as thicknessScale and is also used inside, so thickness grows with
-        // the square of the scale.
-        _trail.RenderPath(context, brush, ScreenScale, TrailSettings.Opacity, _trail.CurrentColor);
+        // The trail applies ScreenScale to its thickness itself, so the extra thickness scale is 1.
+        _trail.RenderPath(context, brush, 1f, TrailSettings.Opacity, _trail.CurrentColor);
     }
 }

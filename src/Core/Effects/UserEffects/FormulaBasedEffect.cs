@@ -23,7 +23,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
         {
             public RawVector2 Position;
             public RawVector2 Velocity;
-            public float Birth;
+            public double Birth;
             public float Lifetime;
             public float Size;
             public float InitialSize;
@@ -273,7 +273,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
                     {
                         Position = spawnPos,
                         Velocity = new RawVector2(vxAdj, vyAdj),
-                        Birth = (float)now,
+                        Birth = now,
                         Lifetime = life,
                         Size = size,
                         InitialSize = size,
@@ -301,7 +301,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
             // Frames that stall over 100 ms or run backward use 16 ms so particles don't jump.
             if (dt <= 0 || dt > 0.1f) dt = 0.016f;
             // Setting this here means AddPoint's dt measures from the last Update.
-            _globalTime = (float)now;
+            _globalTime = now;
 
             // Hold raw expression strings; evaluator context is set per particle below.
             var gravityExpr = _def.Physics.Gravity;
