@@ -53,7 +53,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         /// Dead only after 6 s without any impulse and once the surface has settled, so waves are
         /// never cut off while they are still visible.
         /// </summary>
-        public bool IsDead => StopwatchNow() - _lastImpulseTime > 6.0 && MaxAbsoluteHeight() < 0.0005f;
+        public bool IsDead => StopwatchNow() - _lastImpulseTime > DeathTimeoutSeconds && MaxAbsoluteHeight() < DeadHeightThreshold;
         public float CurrentSpeed { get; private set; }
         public float ScreenScale { get; set; } = 1f;
         public SharpDX.Mathematics.Interop.RawColor4 CurrentColor { get; private set; } = Settings.TrailSettings.LineColor;

@@ -21,7 +21,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         /// density of 0.001 or more. The density check scans the whole 640 by 360 grid on every
         /// call.
         /// </summary>
-        public bool IsDead => (Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency) - _lastEmissionTime > 6.0 && MaxDensity() < 0.001f;
+        public bool IsDead => (Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency) - _lastEmissionTime > DeathTimeoutSeconds && MaxDensity() < DeadDensityThreshold;
 
         public float CurrentSpeed { get; private set; }
         public float ScreenScale { get; set; } = 1f;
@@ -42,8 +42,8 @@ namespace CALDAFEN.MouseEffects.Core.Effects
 
         private const int GridWidth = 640;
         private const int GridHeight = 360;
-        private readonly int _gridW = 640;
-        private readonly int _gridH = 360;
+        private readonly int _gridW = GridWidth;
+        private readonly int _gridH = GridHeight;
         private int _screenW = 1920;
         private int _screenH = 1080;
 
