@@ -79,7 +79,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 float dt = Math.Max(0.0001f, (float)(nowTicks - _lastMoveTime));
                 // Speed is measured against the last significant move rather than the last call,
                 // so small jitters spread over a long pause give a low speed.
-                CurrentSpeed = (float)(dist / dt);
+                CurrentSpeed = dist / dt;
 
                 // Only moves larger than the threshold reset the timer, so sub-threshold jitter
                 // still counts as standing still.

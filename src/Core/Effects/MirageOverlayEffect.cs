@@ -362,7 +362,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
 
                     // Alpha grows linearly with slope and reaches the full opacity setting once
                     // the intensity reaches 0.05.
-                    float alpha = (float)Math.Clamp(TrailSettings.Opacity * RippleAlphaMaxScale * (gradIntensity / GradientAlphaNormalize), 0f, TrailSettings.Opacity * RippleAlphaMaxScale);
+                    float alpha = Math.Clamp(TrailSettings.Opacity * RippleAlphaMaxScale * (gradIntensity / GradientAlphaNormalize), 0f, TrailSettings.Opacity * RippleAlphaMaxScale);
 
                     byte alpha8 = (byte)Math.Clamp(alpha * 255f, 0f, 255f);
                     float alphaNorm = alpha8 / 255f;

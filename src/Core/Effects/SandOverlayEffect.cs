@@ -66,7 +66,7 @@ internal sealed class SandOverlayEffect : IMouseOverlayEffect
             
             // The actual speed based on exact time elapsed since last local callback
             float safeDt = Math.Max(0.0001f, dt);
-            CurrentSpeed = (float)(dist / safeDt);
+            CurrentSpeed = dist / safeDt;
         }
         else
         {

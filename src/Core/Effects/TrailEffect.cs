@@ -494,8 +494,7 @@ internal sealed class TrailEffect : IDisposable
                 float alpha = p1.Alpha + (p2.Alpha - p1.Alpha) * t;
                 if (alpha <= 0f) continue;
 
-                float koeff = i + t;
-                float headT = 1f - koeff / (total - 1);
+                float headT = 1f - (i + t) / (total - 1);
 
                 float seed = p1.Seed + (p2.Seed - p1.Seed) * t;
 

@@ -225,10 +225,9 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
                     // Place each centre at cursor + random offset within BurstRadius
                     // (sqrt gives uniform disc area distribution). Scales with speed.
                     float offAngle = (float)(_rnd.NextDouble() * System.Math.PI * 2.0);
-                    float maxR = burstRadiusPx;
                     // Radius grows 0.005 px per px/s of speed, capped at 60 before scaling; 6 px
                     // at 1000 px/s gives 11 px.
-                    float offR = MathF.Min(maxR <= 0f ? 0f : maxR + CurrentSpeed * 0.005f, 60f) * ScreenScale;
+                    float offR = MathF.Min(burstRadiusPx <= 0f ? 0f : burstRadiusPx + CurrentSpeed * 0.005f, 60f) * ScreenScale;
                     if (offR > 0f)
                     {
                         float offDist = MathF.Sqrt((float)_rnd.NextDouble()) * offR;
@@ -267,24 +266,20 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
                     vyAdj = rvy;
                 }
 
-
+                _particles.Add(new FormulaParticle
                 {
-                    var newP = new FormulaParticle
-                    {
-                        Position = spawnPos,
-                        Velocity = new RawVector2(vxAdj, vyAdj),
-                        Birth = now,
-                        Lifetime = life,
-                        Size = size,
-                        InitialSize = size,
-                        Color = color,
-                        ColorSeed = seed,
-                        InitialPosition = position,
-                        Index = k,
-                        Angle = angleRad
-                    };
-                    _particles.Add(newP);
-                }
+                    Position = spawnPos,
+                    Velocity = new RawVector2(vxAdj, vyAdj),
+                    Birth = now,
+                    Lifetime = life,
+                    Size = size,
+                    InitialSize = size,
+                    Color = color,
+                    ColorSeed = seed,
+                    InitialPosition = position,
+                    Index = k,
+                    Angle = angleRad
+                });
             }
         }
 
@@ -589,9 +584,8 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
             {
             var blendMode = (_def.Appearance?.BlendMode ?? "normal").Trim().ToLowerInvariant();
 
-            foreach (var p in _particles)
+            foreach (var particle in _particles)
             {
-                var particle = p;
                 var baseColor = particle.Color;
                 float alpha = MathF.Max(0f, MathF.Min(1f, baseColor.A));
                 var finalColor = baseColor;
@@ -661,11 +655,11 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
                         {
                             using (var sink = geom.Open())
                             {
-                                sink.BeginFigure(p1, global::SharpDX.Direct2D1.FigureBegin.Filled);
+                                sink.BeginFigure(p1, FigureBegin.Filled);
                                 sink.AddLine(p2);
                                 sink.AddLine(p3);
                                 sink.AddLine(p4);
-                                sink.EndFigure(global::SharpDX.Direct2D1.FigureEnd.Closed);
+                                sink.EndFigure(FigureEnd.Closed);
                                 sink.Close();
                                 context.FillGeometry(geom, brush);
                             }
