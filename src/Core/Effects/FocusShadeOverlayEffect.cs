@@ -18,7 +18,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         /// Wall-clock time of the previous Update in seconds; zero means no Update has run yet, so
         /// the first frame uses the fallback step.
         /// </summary>
-        private double _globalTime;
+        private double _lastUpdateTime;
         private float _screenScale = 1f;
         public bool IsDead => false;
         public float CurrentSpeed { get; private set; }
@@ -67,7 +67,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         public void AddPoint(RawVector2 position)
         {
             // Update movement tracking for pause detection and speed calculation
-            double nowTicks = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+            double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
 
             if (_hasLast)
             {
@@ -76,7 +76,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 float dist = MathF.Sqrt(dx * dx + dy * dy);
 
                 // Calculate speed based on distance moved over elapsed time
-                float dt = Math.Max(0.0001f, (float)(nowTicks - _lastMoveTime));
+                float dt = Math.Max(0.0001f, (float)(now - _lastMoveTime));
                 // Speed is measured against the last significant move rather than the last call,
                 // so small jitters spread over a long pause give a low speed.
                 CurrentSpeed = dist / dt;
@@ -85,13 +85,13 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 // still counts as standing still.
                 if (dist > MovementThreshold * ScreenScale)
                 {
-                    _lastMoveTime = nowTicks;
+                    _lastMoveTime = now;
                 }
             }
             else
             {
                 CurrentSpeed = 0f;
-                _lastMoveTime = nowTicks;
+                _lastMoveTime = now;
             }
 
             _lastPos = position;
@@ -103,12 +103,12 @@ namespace CALDAFEN.MouseEffects.Core.Effects
         public void Update()
         {
             // Advance global time
-            double nowTicks = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
+            double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
             // The first call has no previous time and takes one 60 Hz frame (0.016 s); gaps longer
             // than 0.1 s, such as after a stall, are clamped to that as well.
-            float dt = _globalTime > 0 ? (float)(nowTicks - _globalTime) : 0.016f;
+            float dt = _lastUpdateTime > 0 ? (float)(now - _lastUpdateTime) : 0.016f;
             if (dt <= 0 || dt > 0.1f) dt = 0.016f;
-            _globalTime = nowTicks;
+            _lastUpdateTime = now;
         }
 
         public void Render(DeviceContext context, SolidColorBrush brush)
@@ -157,11 +157,11 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 }
             }
 
-            float innerRadiusRatio = 1f;
+            float outerRadiusRatio = 1f;
             // The mid stop moves inward as blur grows relative to the radius; blur 50 on radius
             // 500 gives 0.9. The result is kept between 0.3 and 0.9 so it stays between the outer
             // stops.
-            float outerRadiusRatio = Math.Clamp(1f - (blur / Math.Max(1f, effectiveMaxRadius)), 0.3f, 0.9f);
+            float innerRadiusRatio = Math.Clamp(1f - (blur / Math.Max(1f, effectiveMaxRadius)), 0.3f, 0.9f);
 
             // Transparent at the centre, 60% of the opacity at the mid stop, and full opacity at
             // the edge; outside the radius the last colour extends, so the rest of the screen is
@@ -169,8 +169,8 @@ namespace CALDAFEN.MouseEffects.Core.Effects
             GradientStop[] stops = new[]
             {
                 new GradientStop { Color = new RawColor4(0,0,0,0), Position = 0f },
-                new GradientStop { Color = new RawColor4(0,0,0,opacity * 0.6f), Position = outerRadiusRatio },
-                new GradientStop { Color = new RawColor4(0,0,0,opacity), Position = innerRadiusRatio }
+                new GradientStop { Color = new RawColor4(0,0,0,opacity * 0.6f), Position = innerRadiusRatio },
+                new GradientStop { Color = new RawColor4(0,0,0,opacity), Position = outerRadiusRatio }
             };
 
             GradientStopCollection? stopCollection = null;

@@ -294,15 +294,15 @@ namespace CALDAFEN.MouseEffects.Core.Effects
                 {
                     float normX = (float)x / (w - 1);
 
-                    float n  = src[Math.Max(0, x - 1), y];
-                    float s  = src[Math.Min(w - 1, x + 1), y];
-                    float wv = src[x, Math.Max(0, y - 1)];
-                    float e  = src[x, Math.Min(h - 1, y + 1)];
+                    float left  = src[Math.Max(0, x - 1), y];
+                    float right = src[Math.Min(w - 1, x + 1), y];
+                    float up    = src[x, Math.Max(0, y - 1)];
+                    float down  = src[x, Math.Min(h - 1, y + 1)];
 
                     // Height differences between neighbours give the surface slope, which drives
                     // both the refraction offset and the brightness.
-                    float dx = s - n;
-                    float dy = e - wv;
+                    float dx = right - left;
+                    float dy = down - up;
 
                     float absSum = MathF.Abs(dx) + MathF.Abs(dy);
 

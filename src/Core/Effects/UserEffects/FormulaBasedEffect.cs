@@ -44,7 +44,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
         /// Stopwatch seconds of the last Update; zero means no frame yet, which yields a fixed 16
         /// ms step.
         /// </summary>
-        private double _globalTime;
+        private double _lastUpdateTime;
         private RawVector2 _lastPos;
         private bool _hasLast;
         /// <summary>
@@ -135,7 +135,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
             // dt is taken against the last Update time, not the last AddPoint, so speed is
             // distance since the last point over time since the last frame.
             double now = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
-            float dt = _globalTime > 0 ? (float)(now - _globalTime) : 0.016f;
+            float dt = _lastUpdateTime > 0 ? (float)(now - _lastUpdateTime) : 0.016f;
 
             // Skip spawns outside the overlay bounds.
             if (_overlayW > 0 && _overlayH > 0)
@@ -292,11 +292,11 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
             TryReloadIfChanged();
 
             double now = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
-            float dt = _globalTime > 0 ? (float)(now - _globalTime) : 0.016f;
+            float dt = _lastUpdateTime > 0 ? (float)(now - _lastUpdateTime) : 0.016f;
             // Frames that stall over 100 ms or run backward use 16 ms so particles don't jump.
             if (dt <= 0 || dt > 0.1f) dt = 0.016f;
             // Setting this here means AddPoint's dt measures from the last Update.
-            _globalTime = now;
+            _lastUpdateTime = now;
 
             // Hold raw expression strings; evaluator context is set per particle below.
             var gravityExpr = _def.Physics.Gravity;
@@ -395,21 +395,21 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
 
                 // Color: HSV interpolation with seed offset + time-based shimmer (per-particle)
                 float t = p.ColorSeed;
-                float huem = LerpAngle(h1, h2, t);
+                float hue = LerpAngle(h1, h2, t);
                 float sat = s1 + (s2 - s1) * t;
-                float valm = v1 + (v2 - v1) * t;
+                float value = v1 + (v2 - v1) * t;
 
                 // Time-based hue shimmer over particle lifetime
                 float shimmer = 0.02f * MathF.Sin(age * 10f + t * MathF.PI * 2f);
                 // The added 1 and modulo keep the hue in [0, 1) after the ±0.02 shimmer.
-                float finalHue = (huem + shimmer + 1.0f) % 1.0f;
+                float finalHue = (hue + shimmer + 1.0f) % 1.0f;
 
                 // Fade saturation and brightness as particle ages
                 float normalizedAge = Math.Clamp(age / p.Lifetime, 0f, 1f);
                 float satDecay = 1.0f - (0.3f * normalizedAge); // Saturation decreases to 70%
                 float valDecay = 1.0f - (0.15f * normalizedAge); // Brightness decreases to 85%
 
-                var rgb = HSVtoRGB(finalHue, sat * satDecay, valm * valDecay, alpha);
+                var rgb = HSVtoRGB(finalHue, sat * satDecay, value * valDecay, alpha);
                 p.Color = rgb;
 
                 // Write the modified copy back, since p is a value copy.
@@ -573,9 +573,9 @@ namespace CALDAFEN.MouseEffects.Core.Effects.UserEffects
         {
             // Take the overlay size from the render target, and restore the shared brush's
             // original color once all particles are drawn.
-            var sizeBefore = context.PixelSize;
-            _overlayW = sizeBefore.Width;
-            _overlayH = sizeBefore.Height;
+            var targetSize = context.PixelSize;
+            _overlayW = targetSize.Width;
+            _overlayH = targetSize.Height;
 
             // The brush is shared with other drawing, so its color is restored even if a draw
             // throws.
