@@ -722,8 +722,8 @@ private void PopulateEffects()
                         // A missing UpdateAvailable property is treated as "no update".
                         if (updateAvailableProp != null && (bool)(updateAvailableProp.GetValue(updateInfoObj) ?? false))
                         {
-                            var availVerObj = infoType.GetProperty("AvailableVersion", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)?.GetValue(updateInfoObj)?.ToString() ?? "?";
-                            var msg = "Доступно обновление: версия " + availVerObj + ". Установить?";
+                            var availVer = infoType.GetProperty("AvailableVersion", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)?.GetValue(updateInfoObj)?.ToString() ?? "?";
+                            var msg = "Доступно обновление: версия " + availVer + ". Установить?";
                             var dlg = Windows.MessageBox.Show(this, msg, "Обновление", MessageBoxButton.YesNo, MessageBoxImage.Question);
                             if (dlg == MessageBoxResult.Yes)
                             {

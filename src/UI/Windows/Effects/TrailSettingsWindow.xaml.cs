@@ -90,20 +90,20 @@ public partial class TrailSettingsWindow
             TrailSettings.ColorValue = val;
 
         TrailSettings.InkBrushEnabled = EnableInkBrushBox.IsChecked == true;
-        if (float.TryParse(InkSizeVariationBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ib1))
-            TrailSettings.InkSizeVariation = ib1;
-        if (float.TryParse(InkRotationVariationBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ib2))
-            TrailSettings.InkRotationVariation = ib2;
-        if (float.TryParse(InkEdgeRoughnessBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ib3))
-            TrailSettings.InkEdgeRoughness = ib3;
-        if (float.TryParse(InkSmearAmountBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ib4))
-            TrailSettings.InkSmearAmount = ib4;
+        if (float.TryParse(InkSizeVariationBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var inkSize))
+            TrailSettings.InkSizeVariation = inkSize;
+        if (float.TryParse(InkRotationVariationBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var inkRotation))
+            TrailSettings.InkRotationVariation = inkRotation;
+        if (float.TryParse(InkEdgeRoughnessBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var inkRoughness))
+            TrailSettings.InkEdgeRoughness = inkRoughness;
+        if (float.TryParse(InkSmearAmountBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var inkSmear))
+            TrailSettings.InkSmearAmount = inkSmear;
         // Edge detail is an integer and is parsed with the current culture, without the comma
         // replacement used for the float fields.
-        if (int.TryParse(InkEdgeDetailBox.Text, out var ib5))
-            TrailSettings.InkEdgeDetail = ib5;
-        if (float.TryParse(InkStampSpacingBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ib6))
-            TrailSettings.InkStampSpacing = ib6;
+        if (int.TryParse(InkEdgeDetailBox.Text, out var inkDetail))
+            TrailSettings.InkEdgeDetail = inkDetail;
+        if (float.TryParse(InkStampSpacingBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var inkSpacing))
+            TrailSettings.InkStampSpacing = inkSpacing;
 
         TrailSettings.SideParticlesEnabled = EnableParticlesBox.IsChecked == true;
         if (float.TryParse(ParticleSizeBox.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var ps))
