@@ -412,7 +412,7 @@ namespace CALDAFEN.MouseEffects.Core
 
         /// <summary>
         /// Assignments run in order. If HexToColor throws on bad hex digits, Load's catch drops
-        /// every trail field after line 379, while the four before it have already been applied.
+        /// every trail field after LineColor, while the four before it have already been applied.
         /// </summary>
         private static void ApplyTrail(TrailSettingsDto d)
         {

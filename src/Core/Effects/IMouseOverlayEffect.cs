@@ -8,7 +8,7 @@ public interface IMouseOverlayEffect
     bool IsDead { get; }
     float CurrentSpeed { get; }
     RawColor4 CurrentColor { get; }
-    /// <summary>ScreenScale forwarded from OverlayForm DPI multiplier.</summary>
+    /// <summary>ScreenScale forwarded from the overlay's DPI multiplier (DirectXRenderer.DpiScale).</summary>
     float ScreenScale { get; set; }
     /// <summary>
     /// Default interface member; effects inherit false unless they override it.

@@ -2,7 +2,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
 {
     /// <summary>
     /// Optional behavior: effects implementing this receive the overlay client-area size
-    /// in the same pixel space as <see cref="IEffect.OnMouseMove"/> (not full virtual-screen coordinates).
+    /// in the same pixel space as <see cref="IMouseOverlayEffect.AddPoint"/> (not full virtual-screen coordinates).
     /// </summary>
     public interface IViewportAware
     {
