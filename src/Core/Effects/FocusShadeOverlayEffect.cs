@@ -102,7 +102,7 @@ namespace CALDAFEN.MouseEffects.Core.Effects
 
         public void Update()
         {
-            // Advance global time
+            // Record the time of this update
             double now = (double)Stopwatch.GetTimestamp() / Stopwatch.Frequency;
             // The first call has no previous time and takes one 60 Hz frame (0.016 s); gaps longer
             // than 0.1 s, such as after a stall, are clamped to that as well.
